@@ -204,7 +204,7 @@ internal sealed class EditorForm : Form {
             foreach (TileEditor editor in editors) editor.CompleteSave();
         }
     }
-    private Label Caption(string text, int x, int y, float size, Color color) { return new Label { Text = text, Location = new Point(x, y), AutoSize = true, ForeColor = color, Font = new Font("Segoe UI", size, FontStyle.Bold) }; }
+    internal static Label Caption(string text, int x, int y, float size, Color color) { return new Label { Text = text, Location = new Point(x, y), AutoSize = true, ForeColor = color, Font = new Font("Segoe UI", size, FontStyle.Bold) }; }
 
     private void ChooseRunningIndicatorColor(object sender, EventArgs e) {
         using (ColorDialog dialog = new ColorDialog {
@@ -229,9 +229,9 @@ internal sealed class EditorForm : Form {
     /// The initial value is clamped into range because NumericUpDown throws when Value lies outside
     /// Minimum..Maximum.
     /// </summary>
-    private NumericUpDown Number(int min, int max, int value, int x, int y) { return new NumericUpDown { Minimum = min, Maximum = max, Value = Math.Max(min, Math.Min(max, value)), Location = new Point(x, y), Size = new Size(92, 25), BackColor = Color.FromArgb(14, 16, 15), ForeColor = Color.WhiteSmoke, TextAlign = HorizontalAlignment.Center }; }
-    private TextBox TextField(int x, int y, int width, string value) { return new TextBox { Location = new Point(x, y), Size = new Size(width, 25), Text = value ?? "", BackColor = Color.FromArgb(14, 16, 15), ForeColor = Color.Gainsboro, BorderStyle = BorderStyle.FixedSingle }; }
-    private Button Button(string text, int x, int y, int width, int height) { Button b = new Button { Text = text, Location = new Point(x, y), Size = new Size(width, height), FlatStyle = FlatStyle.Flat, Font = new Font("Segoe UI", 8, FontStyle.Bold) }; return b; }
+    internal static NumericUpDown Number(int min, int max, int value, int x, int y) { return new NumericUpDown { Minimum = min, Maximum = max, Value = Math.Max(min, Math.Min(max, value)), Location = new Point(x, y), Size = new Size(92, 25), BackColor = Color.FromArgb(14, 16, 15), ForeColor = Color.WhiteSmoke, TextAlign = HorizontalAlignment.Center }; }
+    internal static TextBox TextField(int x, int y, int width, string value) { return new TextBox { Location = new Point(x, y), Size = new Size(width, 25), Text = value ?? "", BackColor = Color.FromArgb(14, 16, 15), ForeColor = Color.Gainsboro, BorderStyle = BorderStyle.FixedSingle }; }
+    internal static Button Button(string text, int x, int y, int width, int height) { Button b = new Button { Text = text, Location = new Point(x, y), Size = new Size(width, height), FlatStyle = FlatStyle.Flat, Font = new Font("Segoe UI", 8, FontStyle.Bold) }; return b; }
     private string T(string german, string english) { return Localization.Pick(working, german, english); }
 }
 }

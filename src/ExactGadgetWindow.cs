@@ -617,6 +617,94 @@ namespace QuickStartGadget
         Close = 1
     }
 
+    /// <summary>
+    /// A rail button that paints a gear or a close cross; Click comes from Control itself.
+    /// </summary>
+    internal sealed class DockGlyphButton : Control
+    {
+        private readonly DockGlyph glyph;
+        private bool hover;
+
+        public DockGlyphButton(DockGlyph kind, bool backgroundOnly)
+        {
+            glyph = kind;
+            SetStyle(ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer | ControlStyles.UserPaint | ControlStyles.ResizeRedraw, true);
+            // With background-only transparency the button itself is see-through and only the
+            // glyph stays opaque.
+            BackColor = backgroundOnly ? LauncherForm.TransparencyMask : Color.FromArgb(20, 22, 21);
+        }
+
+        protected override void OnMouseEnter(EventArgs e)
+        {
+            base.OnMouseEnter(e);
+            hover = true;
+            Invalidate();
+        }
+
+        protected override void OnMouseLeave(EventArgs e)
+        {
+            base.OnMouseLeave(e);
+            hover = false;
+            Invalidate();
+        }
+
+        protected override void OnPaint(PaintEventArgs e)
+        {
+            base.OnPaint(e);
+            float cx = Width / 2f, cy = Height / 2f, r = Math.Min(Width, Height) * 0.2f;
+            using (var pen = new Pen(hover ? Color.FromArgb(215, 238, 88) : Color.Gainsboro, 2f))
+            {
+                if (glyph == DockGlyph.Close)
+                {
+                    e.Graphics.DrawLine(pen, cx - r, cy - r, cx + r, cy + r);
+                    e.Graphics.DrawLine(pen, cx - r, cy + r, cx + r, cy - r);
+                    return;
+                }
+                // A ring with eight teeth.
+                e.Graphics.DrawEllipse(pen, cx - r, cy - r, 2 * r, 2 * r);
+                for (int i = 0; i < 8; i++)
+                {
+                    float dx = (float)Math.Cos(i * Math.PI / 4), dy = (float)Math.Sin(i * Math.PI / 4);
+                    e.Graphics.DrawLine(pen, cx + dx * r, cy + dy * r, cx + dx * r * 1.5f, cy + dy * r * 1.5f);
+                }
+            }
+        }
+    }
+
+    /// <summary>
+    /// A thin line in the accent colour on the panel side that stays on screen when the panel is
+    /// docked and auto-hidden.
+    /// </summary>
+    internal sealed class DockAccentLineControl : Control
+    {
+        private const int Thickness = 3;
+
+        public DockAccentLineControl(Color color, string dockEdge)
+        {
+            BackColor = color;
+            SetDockEdge(dockEdge);
+        }
+
+        public void SetDockEdge(string edge)
+        {
+            // The anchor keeps the line on its side while the panel is resized.
+            Anchor = edge == "Left" ? AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Right
+                : edge == "Right" ? AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left
+                : edge == "Top" ? AnchorStyles.Left | AnchorStyles.Right | AnchorStyles.Bottom
+                : AnchorStyles.Left | AnchorStyles.Right | AnchorStyles.Top;
+        }
+
+        internal static Rectangle BoundsForDock(Size clientSize, string edge)
+        {
+            // The line faces away from the docked edge. Docked left, it runs down the right side.
+            if (edge == "Left") return new Rectangle(clientSize.Width - Thickness, 0, Thickness, clientSize.Height);
+            if (edge == "Right") return new Rectangle(0, 0, Thickness, clientSize.Height);
+            if (edge == "Top") return new Rectangle(0, clientSize.Height - Thickness, clientSize.Width, Thickness);
+            if (edge == "Bottom") return new Rectangle(0, 0, clientSize.Width, Thickness);
+            return Rectangle.Empty;
+        }
+    }
+
 
     /// <summary>
     /// COM interface for the shell's virtual desktop manager; the methods return HRESULTs because
@@ -628,5 +716,37 @@ namespace QuickStartGadget
         [PreserveSig] int IsWindowOnCurrentVirtualDesktop(IntPtr topLevelWindow, out int onCurrentDesktop);
         [PreserveSig] int GetWindowDesktopId(IntPtr topLevelWindow, out Guid desktopId);
         [PreserveSig] int MoveWindowToDesktop(IntPtr topLevelWindow, ref Guid desktopId);
+    }
+
+    /// <summary>
+    /// Pulls a window onto the current virtual desktop. The manager is created once; where it or
+    /// COM is missing, every call leaves the window where it is.
+    /// </summary>
+    internal static class VirtualDesktopFollower
+    {
+        private static IVirtualDesktopManager manager;
+        private static bool created;
+
+        [DllImport("user32.dll")]
+        private static extern IntPtr GetForegroundWindow();
+
+        public static void MoveToCurrentDesktop(IntPtr window)
+        {
+            try
+            {
+                if (!created)
+                {
+                    created = true;
+                    manager = (IVirtualDesktopManager)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("AA509086-5CA9-4C25-8F95-589D3C07B48A")));
+                }
+                int onCurrentDesktop;
+                Guid desktop;
+                if (manager == null || manager.IsWindowOnCurrentVirtualDesktop(window, out onCurrentDesktop) != 0 || onCurrentDesktop != 0) return;
+                // The foreground window is on the desktop the user is looking at.
+                if (manager.GetWindowDesktopId(GetForegroundWindow(), out desktop) == 0)
+                    manager.MoveWindowToDesktop(window, ref desktop);
+            }
+            catch { }
+        }
     }
 }

@@ -21,7 +21,10 @@ namespace QuickStartGadget {
 
         public static SingleInstanceGuard CreateForCurrentUser() {
             WindowsIdentity identity = WindowsIdentity.GetCurrent();
-            SecurityIdentifier user = identity.User;
+            SecurityIdentifier user;
+            // Mono does not implement User; there the Unix user id (Token) stands in for the SID.
+            try { user = identity.User; }
+            catch (NotImplementedException) { user = new SecurityIdentifier("S-1-22-1-" + identity.Token); }
             if (user == null) throw new InvalidOperationException("The current Windows user could not be identified.");
             return new SingleInstanceGuard(NameForUser(user.Value), user);
         }
