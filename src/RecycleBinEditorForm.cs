@@ -4,7 +4,54 @@ using System.Windows.Forms;
 
 namespace QuickStartGadget {
     internal sealed class RecycleBinEditorForm : Form {
-        public RecycleBinEditorForm(RecycleBinModel recycleBin, bool english) { throw new NotImplementedException(); }
+        private readonly RecycleBinModel working;
+        private readonly bool english;
+
+        public RecycleBinEditorForm(RecycleBinModel recycleBin, bool english) {
+            this.english = english;
+            working = recycleBin == null ? RecycleBinModel.CreateDefault() : recycleBin.Clone();
+            Text = english ? "Recycle bin" : "Papierkorb";
+            StartPosition = FormStartPosition.CenterParent; FormBorderStyle = FormBorderStyle.FixedDialog;
+            MaximizeBox = false; MinimizeBox = false; ShowInTaskbar = false; ClientSize = new Size(420, 301);
+            BackColor = Color.FromArgb(14, 16, 15); ForeColor = Color.WhiteSmoke; Font = new Font("Segoe UI", 9);
+            Panel header = new Panel { Dock = DockStyle.Top, Height = 52, BackColor = Color.FromArgb(20, 23, 21) };
+            header.Controls.Add(EditorForm.Caption(english ? "RECYCLE BIN" : "PAPIERKORB", 22, 14, 13, Color.FromArgb(215, 238, 88)));
+            Controls.Add(header);
+            AddIconColumn(english ? "EMPTY" : "LEER", 23, false);
+            AddIconColumn(english ? "FULL" : "VOLL", 222, true);
+            if (recycleBin != null) {
+                Button remove = EditorForm.Button(english ? "REMOVE" : "ENTFERNEN", 23, 252, 120, 31);
+                remove.Click += delegate { Result = null; DialogResult = DialogResult.OK; };
+                Controls.Add(remove); }
+            Button cancel = EditorForm.Button(english ? "CANCEL" : "ABBRECHEN", 166, 252, 110, 31);
+            cancel.DialogResult = DialogResult.Cancel; CancelButton = cancel;
+            Button save = EditorForm.Button(english ? "SAVE" : "SPEICHERN", 288, 252, 110, 31);
+            save.BackColor = Color.FromArgb(215, 238, 88); save.ForeColor = Color.FromArgb(12, 14, 13);
+            save.Click += delegate { Result = working; DialogResult = DialogResult.OK; };
+            Controls.Add(cancel); Controls.Add(save);
+        }
+
         public RecycleBinModel Result { get; private set; }
+
+        // A preview of one state with its choose and reset buttons; "" is the built-in glyph.
+        private void AddIconColumn(string caption, int x, bool full) {
+            PictureBox preview = new PictureBox { Location = new Point(x, 87), Size = new Size(74, 74), BackColor = Color.FromArgb(18, 20, 19), SizeMode = PictureBoxSizeMode.CenterImage, BorderStyle = BorderStyle.FixedSingle };
+            Action<string> apply = source => {
+                if (full) working.FullIconSource = source; else working.EmptyIconSource = source;
+                Image old = preview.Image;
+                preview.Image = ShellTools.RenderRecycleBinIcon(source, full, 72);
+                if (old != null) old.Dispose(); };
+            apply(full ? working.FullIconSource : working.EmptyIconSource);
+            Disposed += delegate { preview.Image.Dispose(); };
+            Button choose = EditorForm.Button(english ? "CHOOSE ..." : "AUSWÄHLEN ...", x, 171, 176, 27);
+            choose.Click += delegate {
+                using (OpenFileDialog dialog = new OpenFileDialog()) {
+                    dialog.Filter = "Bilder und Icons / Images and icons|*.png;*.jpg;*.jpeg;*.bmp;*.gif;*.ico;*.exe;*.lnk|Alle Dateien / All files|*.*";
+                    if (dialog.ShowDialog(this) == DialogResult.OK) apply(dialog.FileName);
+                } };
+            Button reset = EditorForm.Button(english ? "RESET" : "ZURÜCKSETZEN", x, 204, 176, 27);
+            reset.Click += delegate { apply(""); };
+            Controls.AddRange(new Control[] { EditorForm.Caption(caption, x, 68, 7, Color.Gray), preview, choose, reset });
+        }
     }
 }
