@@ -18,6 +18,7 @@ dotnet build tests/QuickStartGadget.Tests.csproj -c Release -nologo -v q
 [ "${1:-}" = "--no-tests" ] && exit 0
 packages=$(dotnet nuget locals global-packages --list | sed 's/^global-packages: //')
 status=0
+rm -f tests/bin/results.xml
 LD_LIBRARY_PATH="$PWD/stubs/lib${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}" \
     xvfb-run -a -s "-screen 0 1280x800x24" \
     mono "$packages/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe" \

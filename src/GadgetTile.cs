@@ -63,7 +63,7 @@ namespace QuickStartGadget {
             int top = (Height - iconSize - 2 - textHeight) / 2;
             e.Graphics.DrawImage(icon, new Rectangle((Width - iconSize) / 2, top, iconSize, iconSize));
             TextRenderer.DrawText(e.Graphics, label, Font, new Rectangle(2, top + iconSize + 2, Width - 4, textHeight), ForeColor,
-                TextFormatFlags.HorizontalCenter | TextFormatFlags.SingleLine | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix);
+                TextFormatFlags.HorizontalCenter | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix);
             if (running) {
                 using (SolidBrush brush = new SolidBrush(RunningIndicatorColor)) e.Graphics.FillRectangle(brush, Width / 3, Height - 3, Width / 3, 3);
             }

@@ -305,7 +305,7 @@ namespace QuickStartGadget {
       }
     }
 
-    private static string FirstDroppedPath(IDataObject data) {
+    internal static string FirstDroppedPath(IDataObject data) {
       if (data == null || !data.GetDataPresent(DataFormats.FileDrop)) return null;
       string[] paths = data.GetData(DataFormats.FileDrop) as string[];
       if (paths == null || paths.Length == 0) return null;
@@ -313,7 +313,7 @@ namespace QuickStartGadget {
       return File.Exists(path) || Directory.Exists(path) ? path : null;
     }
 
-    private static bool IsIconFile(string path) {
+    internal static bool IsIconFile(string path) {
       if (!File.Exists(path)) return false;
       string extension = Path.GetExtension(path);
       return string.Equals(extension, ".png", StringComparison.OrdinalIgnoreCase)

@@ -15,12 +15,12 @@ namespace QuickStartGadget {
             NumericUpDown delay = EditorForm.Number(0, 10000, working.StartDelayMs, 23, 87);
             delay.Increment = 100;
             TextBox script = EditorForm.TextField(23, 145, 514, working.Script);
-            script.Multiline = true; script.AcceptsReturn = true; script.ScrollBars = ScrollBars.Vertical; script.Height = 150;
+            script.Multiline = true; script.AcceptsReturn = true; script.ScrollBars = ScrollBars.Vertical; script.Height = 130;
             Label syntax = EditorForm.Caption(english
                 ? "Text outside braces is typed as it stands; {NAME} presses one key, {MOD+...+NAME} a chord. Names are Keys names or CTRL, ALT, SHIFT, WIN, ENTER, e.g. {CTRL+C}, {WIN+R}, {ENTER}."
                 : "Text außerhalb geschweifter Klammern wird so getippt, wie er dasteht; {NAME} drückt eine Taste, {MOD+...+NAME} eine Tastenkombination. Namen sind Keys-Namen oder CTRL, ALT, SHIFT, WIN, ENTER, z. B. {CTRL+C}, {WIN+R}, {ENTER}.",
-                23, 303, 8.5f, Color.FromArgb(160, 165, 160));
-            syntax.AutoSize = false; syntax.Size = new Size(514, 48);
+                23, 283, 8.5f, Color.FromArgb(160, 165, 160));
+            syntax.AutoSize = false; syntax.Size = new Size(514, 66);
             Button cancel = EditorForm.Button(english ? "CANCEL" : "ABBRECHEN", 292, 361, 110, 31);
             cancel.DialogResult = DialogResult.Cancel; CancelButton = cancel;
             Button save = EditorForm.Button(english ? "SAVE" : "SPEICHERN", 414, 361, 124, 31);

@@ -36,13 +36,16 @@ namespace QuickStartGadget {
         // A preview of one state with its choose and reset buttons; "" is the built-in glyph.
         private void AddIconColumn(string caption, int x, bool full) {
             PictureBox preview = new PictureBox { Location = new Point(x, 87), Size = new Size(74, 74), BackColor = Color.FromArgb(18, 20, 19), SizeMode = PictureBoxSizeMode.CenterImage, BorderStyle = BorderStyle.FixedSingle };
+            // The image is tracked here, not read back from the PictureBox: Mono clears
+            // PictureBox.Image when the box is disposed, before the form's Disposed runs.
+            Image shown = null;
             Action<string> apply = source => {
                 if (full) working.FullIconSource = source; else working.EmptyIconSource = source;
-                Image old = preview.Image;
-                preview.Image = ShellTools.RenderRecycleBinIcon(source, full, 72);
+                Image old = shown;
+                preview.Image = shown = ShellTools.RenderRecycleBinIcon(source, full, 72);
                 if (old != null) old.Dispose(); };
             apply(full ? working.FullIconSource : working.EmptyIconSource);
-            Disposed += delegate { preview.Image.Dispose(); };
+            Disposed += delegate { shown.Dispose(); };
             Button choose = EditorForm.Button(english ? "CHOOSE ..." : "AUSWÄHLEN ...", x, 171, 176, 27);
             choose.Click += delegate {
                 using (OpenFileDialog dialog = new OpenFileDialog()) {

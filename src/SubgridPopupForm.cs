@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 
@@ -116,14 +115,14 @@ namespace QuickStartGadget {
                     grid.AutoScrollPosition.Y + (i / Subgrid.Columns) * (tileSize + settings.Gap));
                 control.AllowDrop = true;
                 control.DragEnter += delegate(object sender, DragEventArgs e) {
-                    string path = FirstDroppedPath(e.Data);
-                    e.Effect = path == null ? DragDropEffects.None : (IsIconFile(path) ? DragDropEffects.Copy : DragDropEffects.Link);
+                    string path = LauncherForm.FirstDroppedPath(e.Data);
+                    e.Effect = path == null ? DragDropEffects.None : (LauncherForm.IsIconFile(path) ? DragDropEffects.Copy : DragDropEffects.Link);
                     control.SetDropHighlight(path != null);
                 };
                 control.DragLeave += delegate { control.SetDropHighlight(false); };
                 control.DragDrop += delegate(object sender, DragEventArgs e) {
                     control.SetDropHighlight(false);
-                    string path = FirstDroppedPath(e.Data);
+                    string path = LauncherForm.FirstDroppedPath(e.Data);
                     if (path == null) return;
                     if (owner.AssignSubgridIcon(Subgrid, index, path) || owner.AssignSubgridTarget(Subgrid, index, path)) BuildTiles();
                 };
@@ -142,17 +141,6 @@ namespace QuickStartGadget {
             HashSet<string> running = ShellTools.RunningApplicationKeys();
             foreach (GadgetTile tile in grid.Controls.OfType<GadgetTile>())
                 tile.SetApplicationRunning(ShellTools.IsApplicationRunning(tile.Target, running));
-        }
-
-        private static string FirstDroppedPath(IDataObject data) {
-            string[] paths = data.GetData(DataFormats.FileDrop) as string[];
-            if (paths == null || paths.Length == 0) return null;
-            return File.Exists(paths[0]) || Directory.Exists(paths[0]) ? paths[0] : null;
-        }
-
-        private static bool IsIconFile(string path) {
-            string extension = Path.GetExtension(path);
-            return File.Exists(path) && (extension.Equals(".png", StringComparison.OrdinalIgnoreCase) || extension.Equals(".ico", StringComparison.OrdinalIgnoreCase));
         }
     }
 }
