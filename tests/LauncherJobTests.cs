@@ -12,14 +12,11 @@ using Xunit;
 namespace QuickStartGadget {
     public class LauncherJobTests : BaseFolderTest {
         private readonly string temp = Path.Combine(Path.GetTempPath(), "qsg-job-" + Guid.NewGuid().ToString("N"));
-        private LauncherForm form;
-
         public LauncherJobTests() { Directory.CreateDirectory(temp); }
 
         public override void Dispose() {
-            if (form != null) { form.Close(); form.Dispose(); }
-            Directory.Delete(temp, true);
             base.Dispose();
+            Directory.Delete(temp, true);
         }
 
         /// <summary>
@@ -31,10 +28,7 @@ namespace QuickStartGadget {
             settings.Rows = 1;
             settings.Language = "en";
             settings.Tiles = tiles.ToList();
-            SettingsStore.Save(settings);
-            form = new LauncherForm();
-            form.Show();
-            Application.DoEvents();
+            OpenPanel(settings);
             return Tiles();
         }
 

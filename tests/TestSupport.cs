@@ -14,9 +14,27 @@ namespace QuickStartGadget {
     /// test.
     /// </summary>
     public abstract class BaseFolderTest : IDisposable {
+        private protected LauncherForm form;
+
         protected BaseFolderTest() { Clean(); }
 
-        public virtual void Dispose() { Clean(); }
+        /// <summary>
+        /// Closes the panel as the user would, which stops its timers and saves.
+        /// </summary>
+        public virtual void Dispose() {
+            if (form != null) { form.Close(); form.Dispose(); }
+            Clean();
+        }
+
+        /// <summary>
+        /// Saves settings and opens the panel on them.
+        /// </summary>
+        private protected void OpenPanel(GadgetSettings settings) {
+            SettingsStore.Save(settings);
+            form = new LauncherForm();
+            form.Show();
+            Application.DoEvents();
+        }
 
         protected static string InBase(string relative) { return Path.Combine(SettingsStore.BaseFolder, relative); }
 
@@ -29,20 +47,41 @@ namespace QuickStartGadget {
         /// Runs action and answers every modal dialog it opens with answer; returns their captions.
         /// </summary>
         internal static List<string> AnswerDialogs(DialogResult answer, Action action) {
-            List<string> captions = new List<string>();
+            return OnDialogs(form => form.DialogResult = answer, action);
+        }
+
+        /// <summary>
+        /// Runs action and hands each modal dialog it opens to handle once; returns their captions.
+        /// </summary>
+        internal static List<string> OnDialogs(Action<Form> handle, Action action) {
+            List<Form> seen = new List<Form>();
             Form[] before = Application.OpenForms.Cast<Form>().ToArray();
             using (Timer timer = new Timer { Interval = 50 }) {
                 timer.Tick += delegate {
-                    foreach (Form form in Application.OpenForms.Cast<Form>().Except(before).Where(form => form.Modal).ToArray()) {
-                        captions.Add(form.Text);
-                        form.DialogResult = answer;
+                    foreach (Form form in Application.OpenForms.Cast<Form>().Except(before).Except(seen).Where(form => form.Modal).ToArray()) {
+                        seen.Add(form);
+                        handle(form);
                     }
                 };
                 timer.Start();
                 action();
             }
-            return captions;
+            return seen.Select(form => form.Text).ToList();
         }
+
+        /// <summary>
+        /// The controls of type T below root, in order.
+        /// </summary>
+        internal static List<T> All<T>(Control root) where T : Control {
+            List<T> found = new List<T>();
+            foreach (Control child in root.Controls) {
+                if (child is T) found.Add((T)child);
+                found.AddRange(All<T>(child));
+            }
+            return found;
+        }
+
+        internal static void Press(Control root, string text) { All<Button>(root).Single(button => button.Text == text).PerformClick(); }
 
         /// <summary>
         /// Pumps messages until done holds or the time runs out.
