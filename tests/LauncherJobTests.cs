@@ -121,17 +121,52 @@ namespace QuickStartGadget {
             } finally { Environment.SetEnvironmentVariable("XDG_DATA_HOME", previous); }
         }
 
+        private static GadgetSettings WithSubPanel(bool backgroundOnly) {
+            GadgetSettings settings = GadgetSettings.CreateDefault();
+            settings.Columns = 2;
+            settings.Rows = 1;
+            settings.CloseSubgridOnTileClick = true;
+            settings.BackgroundOnlyTransparency = backgroundOnly;
+            settings.Tiles = new List<TileModel> { Tile("SUB", ""), Tile("B", "") };
+            settings.Tiles[0].Subgrid = new SubgridModel { Title = "TOOLS", Columns = 2, Rows = 2, Tiles = new List<SubgridTileModel> { new SubgridTileModel { Label = "TRUE", Target = "/bin/true", IconSource = "" } } };
+            return settings;
+        }
+
+        private static List<GadgetTile> PopupTiles(SubgridPopupForm popup) { return All<GadgetTile>(popup); }
+
         [Fact]
-        public void SubPanelTileOpensAndClosesItsPopup() {
-            TileModel parent = Tile("SUB", "");
-            parent.Subgrid = new SubgridModel { Title = "TOOLS", Columns = 2, Rows = 2, Tiles = new List<SubgridTileModel> { new SubgridTileModel { Label = "LS", Target = "/bin/ls", IconSource = "" } } };
-            List<GadgetTile> tiles = Open(parent);
-            tiles[0].PerformTileClick();
+        public void SubPanelPopupOpensTakesDropsLaunchesAndCloses() {
+            OpenPanel(WithSubPanel(false));
+            Tiles()[0].PerformTileClick();
             SubgridPopupForm popup = Application.OpenForms.OfType<SubgridPopupForm>().Single();
             Assert.Equal("TOOLS", popup.Subgrid.Title);
-            Assert.Equal(new[] { "/bin/ls", "", "", "" }, popup.Controls.Cast<Control>().SelectMany(control => control.Controls.OfType<GadgetTile>()).Select(tile => tile.Target));
-            tiles[0].PerformTileClick();
+            Assert.Equal(new[] { "/bin/true", "", "", "" }, PopupTiles(popup).Select(tile => tile.Target));
+            Drop(PopupTiles(popup)[1], temp);
+            Assert.Equal(temp, SettingsStore.Load().Tiles[0].Subgrid.Tiles[1].Target);
+            Assert.Equal(temp, PopupTiles(popup)[1].Target);
+            // The parent tile closes its open popup; a launch from the popup closes it by setting.
+            Tiles()[0].PerformTileClick();
             Assert.True(popup.IsDisposed);
+            Tiles()[0].PerformTileClick();
+            popup = Application.OpenForms.OfType<SubgridPopupForm>().Single();
+            Assert.Empty(AnswerDialogs(DialogResult.OK, PopupTiles(popup)[0].PerformTileClick));
+            Assert.True(popup.IsDisposed);
+        }
+
+        [Fact]
+        public void BackdropHandsClicksAndDropsToThePanel() {
+            OpenPanel(WithSubPanel(true));
+            DockBackdropForm backdrop = Application.OpenForms.OfType<DockBackdropForm>().Single();
+            Assert.Equal(form.Bounds, backdrop.Bounds);
+            Assert.Equal(LauncherForm.TransparencyMask, form.TransparencyKey);
+            typeof(Control).GetMethod("OnMouseClick", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(backdrop, new object[] { new MouseEventArgs(MouseButtons.Left, 1, 28 + 36, 36, 0) });
+            Assert.Single(Application.OpenForms.OfType<SubgridPopupForm>());
+            System.Drawing.Point overSecond = backdrop.PointToScreen(new System.Drawing.Point(28 + form.Controls.Find("GridPanel", false)[0].Width - 10, 36));
+            DragEventArgs drop = new DragEventArgs(new DataObject(DataFormats.FileDrop, new[] { temp }), 0, overSecond.X, overSecond.Y, DragDropEffects.All, DragDropEffects.None);
+            typeof(Control).GetMethod("OnDragDrop", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(backdrop, new object[] { drop });
+            Assert.Equal(DragDropEffects.Link, drop.Effect);
+            Assert.Equal(temp, SettingsStore.Load().Tiles[1].Target);
         }
 
         [Fact]
