@@ -23,6 +23,8 @@ namespace QuickStartGadget {
         /// </summary>
         public virtual void Dispose() {
             if (form != null) { form.Close(); form.Dispose(); }
+            // A test that failed midway may leave a popup or dialog open.
+            foreach (Form open in Application.OpenForms.Cast<Form>().ToArray()) open.Close();
             Clean();
         }
 
