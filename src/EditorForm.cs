@@ -233,5 +233,31 @@ internal sealed class EditorForm : Form {
     internal static TextBox TextField(int x, int y, int width, string value) { return new TextBox { Location = new Point(x, y), Size = new Size(width, 25), Text = value ?? "", BackColor = Color.FromArgb(14, 16, 15), ForeColor = Color.Gainsboro, BorderStyle = BorderStyle.FixedSingle }; }
     internal static Button Button(string text, int x, int y, int width, int height) { Button b = new Button { Text = text, Location = new Point(x, y), Size = new Size(width, height), FlatStyle = FlatStyle.Flat, Font = new Font("Segoe UI", 8, FontStyle.Bold) }; return b; }
     private string T(string german, string english) { return Localization.Pick(working, german, english); }
+
+    /// <summary>
+    /// Gives a tile dialog this editor's look: a fixed modal frame, the dark colours, and a header
+    /// with the caption that the caller adds once its other controls are in.
+    /// </summary>
+    internal static Panel StyleDialog(Form dialog, string caption, Size clientSize, int headerHeight) {
+        dialog.StartPosition = FormStartPosition.CenterParent; dialog.FormBorderStyle = FormBorderStyle.FixedDialog;
+        dialog.MaximizeBox = false; dialog.MinimizeBox = false; dialog.ShowInTaskbar = false; dialog.ClientSize = clientSize;
+        dialog.BackColor = Color.FromArgb(14, 16, 15); dialog.ForeColor = Color.WhiteSmoke; dialog.Font = new Font("Segoe UI", 9);
+        Panel header = new Panel { Dock = DockStyle.Top, Height = headerHeight, BackColor = Color.FromArgb(20, 23, 21) };
+        header.Controls.Add(Caption(caption, 22, 14, 13, Color.FromArgb(215, 238, 88)));
+        return header;
+    }
+
+    /// <summary>
+    /// Adds CANCEL (the dialog's cancel button) at x, y and SAVE in the accent colour beside it,
+    /// and returns SAVE.
+    /// </summary>
+    internal static Button AddSaveAndCancel(Form dialog, Control parent, bool english, int x, int y) {
+        Button cancel = Button(english ? "CANCEL" : "ABBRECHEN", x, y, 110, 31);
+        cancel.DialogResult = DialogResult.Cancel; dialog.CancelButton = cancel;
+        Button save = Button(english ? "SAVE" : "SPEICHERN", x + 122, y, 124, 31);
+        save.BackColor = Color.FromArgb(215, 238, 88); save.ForeColor = Color.FromArgb(12, 14, 13);
+        parent.Controls.Add(cancel); parent.Controls.Add(save);
+        return save;
+    }
 }
 }

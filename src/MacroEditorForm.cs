@@ -7,11 +7,7 @@ namespace QuickStartGadget {
         public MacroEditorForm(KeyboardMacroModel macro, bool english) {
             KeyboardMacroModel working = macro == null ? KeyboardMacroModel.CreateDefault() : macro.Clone();
             Text = english ? "Keyboard macro" : "Tastaturmakro";
-            StartPosition = FormStartPosition.CenterParent; FormBorderStyle = FormBorderStyle.FixedDialog;
-            MaximizeBox = false; MinimizeBox = false; ShowInTaskbar = false; ClientSize = new Size(560, 410);
-            BackColor = Color.FromArgb(14, 16, 15); ForeColor = Color.WhiteSmoke; Font = new Font("Segoe UI", 9);
-            Panel header = new Panel { Dock = DockStyle.Top, Height = 52, BackColor = Color.FromArgb(20, 23, 21) };
-            header.Controls.Add(EditorForm.Caption(english ? "KEYBOARD MACRO" : "TASTATURMAKRO", 22, 14, 13, Color.FromArgb(215, 238, 88)));
+            Panel header = EditorForm.StyleDialog(this, english ? "KEYBOARD MACRO" : "TASTATURMAKRO", new Size(560, 410), 52);
             NumericUpDown delay = EditorForm.Number(0, 10000, working.StartDelayMs, 23, 87);
             delay.Increment = 100;
             TextBox script = EditorForm.TextField(23, 145, 514, working.Script);
@@ -21,10 +17,7 @@ namespace QuickStartGadget {
                 : "Text außerhalb geschweifter Klammern wird so getippt, wie er dasteht; {NAME} drückt eine Taste, {MOD+...+NAME} eine Tastenkombination. Namen sind Keys-Namen oder CTRL, ALT, SHIFT, WIN, ENTER, z. B. {CTRL+C}, {WIN+R}, {ENTER}.",
                 23, 283, 8.5f, Color.FromArgb(160, 165, 160));
             syntax.AutoSize = false; syntax.Size = new Size(514, 66);
-            Button cancel = EditorForm.Button(english ? "CANCEL" : "ABBRECHEN", 292, 361, 110, 31);
-            cancel.DialogResult = DialogResult.Cancel; CancelButton = cancel;
-            Button save = EditorForm.Button(english ? "SAVE" : "SPEICHERN", 414, 361, 124, 31);
-            save.BackColor = Color.FromArgb(215, 238, 88); save.ForeColor = Color.FromArgb(12, 14, 13);
+            Button save = EditorForm.AddSaveAndCancel(this, this, english, 292, 361);
             // A blank script gives no macro, which the caller takes as removing it.
             save.Click += delegate {
                 working.StartDelayMs = (int)delay.Value; working.Script = script.Text;
@@ -32,7 +25,7 @@ namespace QuickStartGadget {
                 DialogResult = DialogResult.OK; };
             Controls.AddRange(new Control[] { header,
                 EditorForm.Caption(english ? "START DELAY (MS)" : "STARTVERZÖGERUNG (MS)", 23, 68, 7, Color.Gray), delay,
-                EditorForm.Caption(english ? "SCRIPT" : "SKRIPT", 23, 126, 7, Color.Gray), script, syntax, cancel, save });
+                EditorForm.Caption(english ? "SCRIPT" : "SKRIPT", 23, 126, 7, Color.Gray), script, syntax });
         }
 
         public KeyboardMacroModel Result { get; private set; }

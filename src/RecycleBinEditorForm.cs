@@ -11,24 +11,15 @@ namespace QuickStartGadget {
             this.english = english;
             working = recycleBin == null ? RecycleBinModel.CreateDefault() : recycleBin.Clone();
             Text = english ? "Recycle bin" : "Papierkorb";
-            StartPosition = FormStartPosition.CenterParent; FormBorderStyle = FormBorderStyle.FixedDialog;
-            MaximizeBox = false; MinimizeBox = false; ShowInTaskbar = false; ClientSize = new Size(420, 301);
-            BackColor = Color.FromArgb(14, 16, 15); ForeColor = Color.WhiteSmoke; Font = new Font("Segoe UI", 9);
-            Panel header = new Panel { Dock = DockStyle.Top, Height = 52, BackColor = Color.FromArgb(20, 23, 21) };
-            header.Controls.Add(EditorForm.Caption(english ? "RECYCLE BIN" : "PAPIERKORB", 22, 14, 13, Color.FromArgb(215, 238, 88)));
-            Controls.Add(header);
+            Controls.Add(EditorForm.StyleDialog(this, english ? "RECYCLE BIN" : "PAPIERKORB", new Size(420, 301), 52));
             AddIconColumn(english ? "EMPTY" : "LEER", 23, false);
             AddIconColumn(english ? "FULL" : "VOLL", 222, true);
             if (recycleBin != null) {
                 Button remove = EditorForm.Button(english ? "REMOVE" : "ENTFERNEN", 23, 252, 120, 31);
                 remove.Click += delegate { Result = null; DialogResult = DialogResult.OK; };
                 Controls.Add(remove); }
-            Button cancel = EditorForm.Button(english ? "CANCEL" : "ABBRECHEN", 166, 252, 110, 31);
-            cancel.DialogResult = DialogResult.Cancel; CancelButton = cancel;
-            Button save = EditorForm.Button(english ? "SAVE" : "SPEICHERN", 288, 252, 110, 31);
-            save.BackColor = Color.FromArgb(215, 238, 88); save.ForeColor = Color.FromArgb(12, 14, 13);
+            Button save = EditorForm.AddSaveAndCancel(this, this, english, 152, 252);
             save.Click += delegate { Result = working; DialogResult = DialogResult.OK; };
-            Controls.Add(cancel); Controls.Add(save);
         }
 
         public RecycleBinModel Result { get; private set; }

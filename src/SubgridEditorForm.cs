@@ -17,11 +17,7 @@ namespace QuickStartGadget {
         public SubgridEditorForm(SubgridModel draft, int ownerIndex, bool english) {
             this.draft = draft; this.ownerIndex = ownerIndex; this.english = english;
             Text = english ? "Edit subgrid" : "Untergrid bearbeiten";
-            StartPosition = FormStartPosition.CenterParent; FormBorderStyle = FormBorderStyle.FixedDialog;
-            MaximizeBox = false; MinimizeBox = false; ShowInTaskbar = false; ClientSize = new Size(980, 660);
-            BackColor = Color.FromArgb(14, 16, 15); ForeColor = Color.WhiteSmoke; Font = new Font("Segoe UI", 9);
-            Panel header = new Panel { Dock = DockStyle.Top, Height = 112, BackColor = Color.FromArgb(20, 23, 21) };
-            header.Controls.Add(EditorForm.Caption(english ? "SUBGRID" : "UNTERGRID", 22, 14, 13, Color.FromArgb(215, 238, 88)));
+            Panel header = EditorForm.StyleDialog(this, english ? "SUBGRID" : "UNTERGRID", new Size(980, 660), 112);
             header.Controls.Add(EditorForm.Caption(english ? "TITLE" : "TITEL", 23, 52, 7, Color.Gray));
             header.Controls.Add(EditorForm.Caption(english ? "COLUMNS" : "SPALTEN", 311, 52, 7, Color.Gray));
             header.Controls.Add(EditorForm.Caption(english ? "ROWS" : "ZEILEN", 420, 52, 7, Color.Gray));
@@ -30,12 +26,8 @@ namespace QuickStartGadget {
             rows = EditorForm.Number(1, 16, draft.Rows, 420, 71);
             Button remove = EditorForm.Button(english ? "REMOVE SUBGRID" : "UNTERGRID ENTFERNEN", 530, 68, 170, 31);
             remove.Click += delegate { RemoveRequested = true; DialogResult = DialogResult.OK; };
-            Button cancel = EditorForm.Button(english ? "CANCEL" : "ABBRECHEN", 712, 68, 110, 31);
-            cancel.DialogResult = DialogResult.Cancel; CancelButton = cancel;
-            Button save = EditorForm.Button(english ? "SAVE" : "SPEICHERN", 834, 68, 124, 31);
-            save.BackColor = Color.FromArgb(215, 238, 88); save.ForeColor = Color.FromArgb(12, 14, 13);
-            save.Click += SaveAndClose;
-            header.Controls.AddRange(new Control[] { title, columns, rows, remove, cancel, save });
+            EditorForm.AddSaveAndCancel(this, header, english, 712, 68).Click += SaveAndClose;
+            header.Controls.AddRange(new Control[] { title, columns, rows, remove });
             cards = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoScroll = true, WrapContents = true, Padding = new Padding(14), BackColor = Color.FromArgb(14, 16, 15) };
             // Header is added last so it docks first and the card panel fills the rest.
             Controls.Add(cards); Controls.Add(header);
