@@ -184,6 +184,15 @@ namespace QuickStartGadget {
             Assert.Equal(Path.Combine("Data", "Icons", "tile01.png"), saved[0].IconSource);
             using (Image stored = Image.FromFile(InBase(saved[0].IconSource))) Assert.Equal(new Size(128, 128), stored.Size);
             Assert.Equal(temp, Tiles()[1].Target);
+
+            // A shortcut asks: No stores its target, Yes the shortcut itself, Cancel nothing.
+            string shortcut = ShortcutTests.WriteShortcut(Path.Combine(temp, "link.lnk"), 3, image, "");
+            Assert.Single(AnswerDialogs(DialogResult.No, () => Drop(Tiles()[1], shortcut)));
+            Assert.Equal(image, SettingsStore.Load().Tiles[1].Target);
+            AnswerDialogs(DialogResult.Cancel, () => Drop(Tiles()[1], shortcut));
+            Assert.Equal(image, SettingsStore.Load().Tiles[1].Target);
+            AnswerDialogs(DialogResult.Yes, () => Drop(Tiles()[1], shortcut));
+            Assert.Equal(shortcut, SettingsStore.Load().Tiles[1].Target);
         }
 
         private static void Drop(Control tile, string path) {

@@ -17,6 +17,10 @@ namespace QuickStartGadget {
         /// A shell link with an ID list and a LinkInfo; ANSI fields only, or with Unicode ones too.
         /// </summary>
         private string Write(string name, byte flags, string ansiBase, string ansiSuffix, string wideBase = null, string wideSuffix = null) {
+            return WriteShortcut(Path.Combine(folder, name), flags, ansiBase, ansiSuffix, wideBase, wideSuffix);
+        }
+
+        internal static string WriteShortcut(string path, byte flags, string ansiBase, string ansiSuffix, string wideBase = null, string wideSuffix = null) {
             int header = wideBase == null ? 0x1C : 0x24;
             byte[][] strings = { Encoding.ASCII.GetBytes(ansiBase + "\0"), Encoding.ASCII.GetBytes(ansiSuffix + "\0"), Encoding.Unicode.GetBytes(wideBase + "\0"), Encoding.Unicode.GetBytes(wideSuffix + "\0") };
             int[] at = { header, header + strings[0].Length, header + strings[0].Length + strings[1].Length, header + strings[0].Length + strings[1].Length + strings[2].Length };
@@ -26,7 +30,6 @@ namespace QuickStartGadget {
             data[0x14] = flags;
             foreach (int field in fields.Take(header / 4)) data.AddRange(BitConverter.GetBytes(field));
             foreach (byte[] text in strings.Take(wideBase == null ? 2 : 4)) data.AddRange(text);
-            string path = Path.Combine(folder, name);
             File.WriteAllBytes(path, data.ToArray());
             return path;
         }
