@@ -227,6 +227,7 @@ namespace QuickStartGadget {
         AutoScroll = true
       };
       grid.AutoScrollMinSize = new Size(gridWidth, gridHeight);
+      grid.Scroll += delegate { SyncBackdrop(); };
       Controls.Add(grid);
 
       // Pads or trims to exactly columns*rows entries. In the main grid visibleTiles is the
