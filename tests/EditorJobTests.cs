@@ -8,8 +8,6 @@ using Xunit;
 
 namespace QuickStartGadget {
     public class EditorJobTests : BaseFolderTest {
-        private static TileModel Tile(string label, string target) { return new TileModel { Label = label, Target = target, IconSource = "" }; }
-
         [Fact]
         public void ConfigureSavesWhatTheEditorHoldsAndRebuildsThePanel() {
             OpenPanel(GadgetSettings.CreateDefault());

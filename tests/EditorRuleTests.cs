@@ -5,8 +5,6 @@ using Xunit;
 
 namespace QuickStartGadget {
     public class EditorRuleTests : BaseFolderTest {
-        private static TileModel Tile(string label, string target) { return new TileModel { Label = label, Target = target, IconSource = "" }; }
-
         [Fact]
         public void CopyIntoSubgridFillsAFreeSlotThenGrowsOneRowUpToSixteen() {
             TileModel owner = Tile("S", "");

@@ -34,8 +34,6 @@ namespace QuickStartGadget {
 
         private List<GadgetTile> Tiles() { return form.Controls.Find("GridPanel", true)[0].Controls.OfType<GadgetTile>().ToList(); }
 
-        private static TileModel Tile(string label, string target) { return new TileModel { Label = label, Target = target, IconSource = "" }; }
-
         [Fact]
         public void PanelBuildsItsTilesFromTheSavedIni() {
             List<GadgetTile> tiles = Open(Tile("HOME", temp), Tile("LS", "/bin/ls"));

@@ -38,6 +38,8 @@ namespace QuickStartGadget {
             Application.DoEvents();
         }
 
+        internal static TileModel Tile(string label, string target) { return new TileModel { Label = label, Target = target, IconSource = "" }; }
+
         protected static string InBase(string relative) { return Path.Combine(SettingsStore.BaseFolder, relative); }
 
         private static void Clean() {
