@@ -383,7 +383,7 @@ namespace QuickStartGadget
                     else recycleBin.EmptyIconSource = files[0];
                 }
                 else iconSource = files[0];
-                RefreshPreview(0);
+                RefreshPreview(ownerIndex);
             }
         }
 
@@ -410,7 +410,7 @@ namespace QuickStartGadget
                 if (dialog.ShowDialog(this) == DialogResult.OK)
                 {
                     iconSource = dialog.FileName;
-                    RefreshPreview(0);
+                    RefreshPreview(ownerIndex);
                 }
             }
         }
@@ -438,7 +438,7 @@ namespace QuickStartGadget
             // source.
             if (String.IsNullOrWhiteSpace(iconSource) || iconSource.StartsWith("Data", StringComparison.OrdinalIgnoreCase))
                 iconSource = path;
-            RefreshPreview(0);
+            RefreshPreview(ownerIndex);
             UpdateSubgridState();
         }
 
@@ -600,9 +600,10 @@ namespace QuickStartGadget
         {
             if (disposing)
             {
-                // The preview image and the prepared bitmaps belong to this panel and are freed
-                // here.
+                // The preview image, the prepared bitmaps and the fonts of the header, hint and
+                // buttons belong to this panel and are freed here.
                 if (preview.Image != null) preview.Image.Dispose();
+                foreach (Control child in Controls) if (child.Font != Font) child.Font.Dispose();
                 targetMenu.Dispose();
                 tips.Dispose();
                 CompleteSave();

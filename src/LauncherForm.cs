@@ -420,8 +420,7 @@ namespace QuickStartGadget {
     }
 
     private void EmptyRecycleBin() {
-      recycleBinFull = ShellTools.RecycleBinHasItems();
-      if (!recycleBinFull) {
+      if (!ShellTools.RecycleBinHasItems()) {
         MessageBox.Show(this, Localization.Pick(settings, "Der Papierkorb ist bereits leer.", "The recycle bin is already empty."), "QuickStart-Gadget", MessageBoxButtons.OK, MessageBoxIcon.Information);
         return;
       }

@@ -168,9 +168,9 @@ namespace QuickStartGadget {
             List<string> active = new List<string>();
             foreach (KeyboardMacroEvent ev in events) {
                 string key = ((Keys)ev.VirtualKey).ToString().ToUpperInvariant();
-                bool modifier = key.Contains("CONTROL") || key.Contains("SHIFT") || key == "MENU" || key.Contains("WIN");
-                if (ev.KeyDown && modifier) { string name = key.Contains("CONTROL") ? "CTRL" : key.Contains("SHIFT") ? "SHIFT" : key == "MENU" ? "ALT" : "WIN"; if (!active.Contains(name)) active.Add(name); }
-                else if (!ev.KeyDown && modifier) active.Remove(key.Contains("CONTROL") ? "CTRL" : key.Contains("SHIFT") ? "SHIFT" : key == "MENU" ? "ALT" : "WIN");
+                bool modifier = key.Contains("CONTROL") || key.Contains("SHIFT") || key.EndsWith("MENU") || key.Contains("WIN");
+                if (ev.KeyDown && modifier) { string name = key.Contains("CONTROL") ? "CTRL" : key.Contains("SHIFT") ? "SHIFT" : key.EndsWith("MENU") ? "ALT" : "WIN"; if (!active.Contains(name)) active.Add(name); }
+                else if (!ev.KeyDown && modifier) active.Remove(key.Contains("CONTROL") ? "CTRL" : key.Contains("SHIFT") ? "SHIFT" : key.EndsWith("MENU") ? "ALT" : "WIN");
                 else if (ev.KeyDown) { List<string> combo = new List<string>(active); combo.Add(key == "RETURN" ? "ENTER" : key); builder.Append('{').Append(string.Join("+", combo.ToArray())).Append('}'); }
             }
             return builder.ToString();

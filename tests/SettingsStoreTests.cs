@@ -59,12 +59,12 @@ namespace QuickStartGadget {
         [Fact]
         public void LegacyMacroEventsBecomeAScript() {
             File.WriteAllLines(InBase("QuickStart-Gadget.ini"), new[] { "Columns=3", "Rows=1",
-                "Tile1.Macro.Enabled=True", "Tile1.Macro.Events=" + B64("0,17,1;10,67,1;0,67,0;0,17,0;0,13,1;0,13,0;bad;0,16,1;0,49,1;"),
+                "Tile1.Macro.Enabled=True", "Tile1.Macro.Events=" + B64("0,17,1;10,67,1;0,67,0;0,17,0;0,13,1;0,13,0;bad;0,164,1;0,115,1;0,164,0;0,165,1;0,9,1;0,165,0;0,16,1;0,49,1;"),
                 "Tile2.Macro.Enabled=True", "Tile2.Macro.Events=" + B64("0,17,1;0,17,0;"),
                 "Tile3.Macro.Enabled=True", "Tile3.Macro.Script=" + B64("abc"), "Tile3.Macro.Events=" + B64("0,13,1;") });
             GadgetSettings settings = SettingsStore.Load();
             List<TileModel> tiles = settings.Tiles;
-            Assert.Equal("{CTRL+C}{ENTER}{SHIFT+D1}", tiles[0].Macro.Script);
+            Assert.Equal("{CTRL+C}{ENTER}{ALT+F4}{ALT+TAB}{SHIFT+D1}", tiles[0].Macro.Script);
             Assert.Empty(tiles[0].Macro.Events);
             // Only modifiers give no script, so the macro is dropped.
             Assert.Null(tiles[1].Macro);
