@@ -41,7 +41,7 @@ internal sealed class EditorForm : Form {
         language.Items.Add("Deutsch"); language.Items.Add("English"); language.SelectedIndex = working.Language == "en" ? 1 : 0;
         // The button text holds the normalized hex value; an invalid stored colour shows the
         // default.
-        runningIndicatorColor = Button(IndicatorColorSettings.Normalize(working.RunningIndicatorColor, "#2A94FF"), 760, 132, 86, 25);
+        runningIndicatorColor = Button(IndicatorColorSettings.Normalize(working.RunningIndicatorColor, IndicatorColorSettings.DefaultHex), 760, 132, 86, 25);
         runningIndicatorColor.Name = "RunningIndicatorColorButton";
         UpdateIndicatorColorButton();
         runningIndicatorColor.Click += ChooseRunningIndicatorColor;
@@ -181,7 +181,7 @@ internal sealed class EditorForm : Form {
             // The colour is re-normalized from working rather than read from the button, since the
             // colour dialog writes straight into working.
             working.RunningIndicatorColor = IndicatorColorSettings.Normalize(working.RunningIndicatorColor,
-                "#2A94FF");
+                IndicatorColorSettings.DefaultHex);
             working.ShowDockAccentLine = showDockAccentLine.Checked;
             // Autostart is applied immediately, before the tiles are collected; a later exception
             // leaves this change in place while the dialog stays open.
@@ -218,7 +218,7 @@ internal sealed class EditorForm : Form {
     }
 
     private void UpdateIndicatorColorButton() {
-        string value = IndicatorColorSettings.Normalize(working.RunningIndicatorColor, "#2A94FF");
+        string value = IndicatorColorSettings.Normalize(working.RunningIndicatorColor, IndicatorColorSettings.DefaultHex);
         Color color = IndicatorColorSettings.Parse(value);
         runningIndicatorColor.Text = value; runningIndicatorColor.BackColor = color;
         // Text turns white on dark fills (brightness below 0.52) and black otherwise, so the hex
@@ -231,7 +231,7 @@ internal sealed class EditorForm : Form {
     /// </summary>
     internal static NumericUpDown Number(int min, int max, int value, int x, int y) { return new NumericUpDown { Minimum = min, Maximum = max, Value = Math.Max(min, Math.Min(max, value)), Location = new Point(x, y), Size = new Size(92, 25), BackColor = Color.FromArgb(14, 16, 15), ForeColor = Color.WhiteSmoke, TextAlign = HorizontalAlignment.Center }; }
     internal static TextBox TextField(int x, int y, int width, string value) { return new TextBox { Location = new Point(x, y), Size = new Size(width, 25), Text = value ?? "", BackColor = Color.FromArgb(14, 16, 15), ForeColor = Color.Gainsboro, BorderStyle = BorderStyle.FixedSingle }; }
-    internal static Button Button(string text, int x, int y, int width, int height) { Button b = new Button { Text = text, Location = new Point(x, y), Size = new Size(width, height), FlatStyle = FlatStyle.Flat, Font = new Font("Segoe UI", 8, FontStyle.Bold) }; return b; }
+    internal static Button Button(string text, int x, int y, int width, int height) { return new Button { Text = text, Location = new Point(x, y), Size = new Size(width, height), FlatStyle = FlatStyle.Flat, Font = new Font("Segoe UI", 8, FontStyle.Bold) }; }
     private string T(string german, string english) { return Localization.Pick(working, german, english); }
 
     /// <summary>

@@ -174,7 +174,7 @@ namespace QuickStartGadget {
       CloseSubgridPopup();
       bool backgroundOnly = settings.BackgroundOnlyTransparency;
       Opacity = backgroundOnly ? 1.0 : 0.8;
-      TransparencyKey = backgroundOnly ? TransparencyMask : System.Drawing.Color.Empty;
+      TransparencyKey = backgroundOnly ? TransparencyMask : Color.Empty;
       BackColor = backgroundOnly ? TransparencyMask : Color.FromArgb(14, 16, 15);
       SuspendLayout();
       // Controls.Clear removes children without disposing them, so each one is disposed first to
@@ -644,8 +644,7 @@ namespace QuickStartGadget {
     }
 
     private Rectangle HiddenSpan(Rectangle area) {
-      Point baseLocation = DockedLocation(settings.DockEdge, Location, Size, area);
-      return new Rectangle(baseLocation, Size);
+      return new Rectangle(DockedLocation(settings.DockEdge, Location, Size, area), Size);
     }
 
     private void RevealDock(Rectangle area) {
@@ -664,8 +663,7 @@ namespace QuickStartGadget {
 
     private void HideDock(Rectangle area) {
       CloseSubgridPopup();
-      Point baseLocation = DockedLocation(settings.DockEdge, Location, Size, area);
-      Point hidden = baseLocation;
+      Point hidden = DockedLocation(settings.DockEdge, Location, Size, area);
       // Leaves a DockRevealStrip-wide sliver on screen. Docked left with area.Left = 0 and width
       // 300 gives X = -297.
       if (settings.DockEdge == "Left") hidden.X = area.Left - Width + DockRevealStrip;
@@ -683,13 +681,12 @@ namespace QuickStartGadget {
     }
 
     internal static bool CursorAtDockEdge(Point cursor, Rectangle area, string edge, Rectangle dockBounds) {
-      const int hotZone = DockTrigger;
-      if (edge == "Left") return cursor.X <= area.Left + hotZone && cursor.Y >= dockBounds.Top && cursor.Y < dockBounds.Bottom;
-      // Right and Bottom are exclusive, hence the -1. With a hot zone of 2 the trigger is 3 px
+      if (edge == "Left") return cursor.X <= area.Left + DockTrigger && cursor.Y >= dockBounds.Top && cursor.Y < dockBounds.Bottom;
+      // Right and Bottom are exclusive, hence the -1. With a DockTrigger of 2 the trigger is 3 px
       // deep on every edge.
-      if (edge == "Right") return cursor.X >= area.Right - 1 - hotZone && cursor.Y >= dockBounds.Top && cursor.Y < dockBounds.Bottom;
-      if (edge == "Top") return cursor.Y <= area.Top + hotZone && cursor.X >= dockBounds.Left && cursor.X < dockBounds.Right;
-      return edge == "Bottom" && cursor.Y >= area.Bottom - 1 - hotZone && cursor.X >= dockBounds.Left && cursor.X < dockBounds.Right;
+      if (edge == "Right") return cursor.X >= area.Right - 1 - DockTrigger && cursor.Y >= dockBounds.Top && cursor.Y < dockBounds.Bottom;
+      if (edge == "Top") return cursor.Y <= area.Top + DockTrigger && cursor.X >= dockBounds.Left && cursor.X < dockBounds.Right;
+      return edge == "Bottom" && cursor.Y >= area.Bottom - 1 - DockTrigger && cursor.X >= dockBounds.Left && cursor.X < dockBounds.Right;
     }
 
     internal static Point DockedLocation(string edge, Point desired, Size size, Rectangle area) {
