@@ -10,9 +10,9 @@ using System.Windows.Forms;
 using Xunit;
 
 namespace QuickStartGadget {
-    public class LauncherJobTests : BaseFolderTest {
-        private readonly string temp = Path.Combine(Path.GetTempPath(), "qsg-job-" + Guid.NewGuid().ToString("N"));
-        public LauncherJobTests() { Directory.CreateDirectory(temp); }
+    public class LauncherFormTests : BaseFolderTest {
+        private readonly string temp = Path.Combine(Path.GetTempPath(), "qsg-panel-" + Guid.NewGuid().ToString("N"));
+        public LauncherFormTests() { Directory.CreateDirectory(temp); }
 
         public override void Dispose() {
             base.Dispose();

@@ -7,7 +7,7 @@ using Microsoft.Win32;
 using Xunit;
 
 namespace QuickStartGadget {
-    public class EditorJobTests : BaseFolderTest {
+    public class EditorFormTests : BaseFolderTest {
         [Fact]
         public void ConfigureSavesWhatTheEditorHoldsAndRebuildsThePanel() {
             OpenPanel(GadgetSettings.CreateDefault());
